@@ -14,8 +14,9 @@ namespace AsyncPipeClient
             m_pipe = new NamedPipeClientStream(".", "Echo", PipeDirection.InOut, PipeOptions.WriteThrough | PipeOptions.Asynchronous);
             m_pipe.Connect();
             // Message mode can only be set once connected. With it, one read returns one whole
-            // server message.
-            m_pipe.ReadMode = PipeTransmissionMode.Message;
+            // server message. Only Windows has it: elsewhere a pipe is a socket, with no message mode.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                m_pipe.ReadMode = PipeTransmissionMode.Message;
 
             byte[] buffer = Encoding.UTF8.GetBytes(message);
             m_pipe.BeginWrite(buffer, 0, buffer.Length, WriteDone, null);
