@@ -43,7 +43,7 @@ namespace Tests
             Assert.Equal("mine", File.ReadAllText(path));
             Assert.Equal(0, m_host.Requests);
 
-            using var yes = Cmdl(m_host.Url("some.file") + " " + m_folder + "/");
+            using var yes = Cmdl(m_host.Url("some.file") + " " + m_folder);
             yes.WaitFor("Overwrite (y/n)?");
             yes.SendKeys("y");
             yes.WaitFor("File was downloaded completely.");

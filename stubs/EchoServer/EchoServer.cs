@@ -26,16 +26,21 @@ namespace EchoServer
             }
         }
 
+        static NamedPipeServerStream NewInstance() =>
+            new NamedPipeServerStream("Echo", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                                      PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
         public static async Task Main()
         {
+            var pipe = NewInstance();
             while (true)
             {
-                // The connected instance lives on while the next one waits: on Linux the pipe's
-                // socket goes away with the last instance, and queued clients with it.
-                var pipe = new NamedPipeServerStream("Echo", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                                                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync();
-                _ = Echo(pipe, Interlocked.Increment(ref s_clients));
+                // The next instance waits before this one is served: on Linux the pipe's socket
+                // goes away with the last instance, and the clients queued on it with it.
+                var connected = pipe;
+                pipe = NewInstance();
+                _ = Echo(connected, Interlocked.Increment(ref s_clients));
             }
         }
     }
