@@ -24,19 +24,32 @@ namespace AsyncPipeClient
 
         void WriteDone(IAsyncResult result)
         {
-            m_pipe.EndWrite(result);
+            try
+            {
+                m_pipe.EndWrite(result);
 
-            // 4000 bytes fits the echo of 4000 ASCII 'a' characters, one byte each in UTF-8.
-            byte[] buffer = new byte[4000];
-            m_pipe.BeginRead(buffer, 0, buffer.Length, GotResponse, buffer);
+                // 4000 bytes fits the echo of 4000 ASCII 'a' characters, one byte each in UTF-8.
+                byte[] buffer = new byte[4000];
+                m_pipe.BeginRead(buffer, 0, buffer.Length, GotResponse, buffer);
+            }
+            catch
+            {
+                m_pipe.Close();
+                throw;
+            }
         }
 
         void GotResponse(IAsyncResult result)
         {
-            int read = m_pipe.EndRead(result);
-            byte[] buffer = (byte[]) result.AsyncState;
-
-            m_pipe.Close();
+            try
+            {
+                int read = m_pipe.EndRead(result);
+                byte[] buffer = (byte[]) result.AsyncState;
+            }
+            finally
+            {
+                m_pipe.Close();
+            }
         }
     }
 

@@ -16,7 +16,7 @@ namespace CommandPromptDownload
             // Cancelling the token stops the WebClient and marks the task cancelled right away. A
             // later completed event with Cancelled set then finds the task already finished, and
             // TrySetCanceled leaves it unchanged.
-            token.Register(() =>
+            var registration = token.Register(() =>
             {
                 wc.CancelAsync();
                 tcs.TrySetCanceled();
@@ -32,8 +32,10 @@ namespace CommandPromptDownload
                     tcs.TrySetResult(true);
 
                 // Unhooks the handler so the WebClient no longer holds a reference to this task's
-                // completion source.
+                // completion source, then releases the token registration and the WebClient.
                 wc.DownloadFileCompleted -= downloadHandler;
+                registration.Dispose();
+                wc.Dispose();
             };
 
             wc.DownloadFileCompleted += downloadHandler;
@@ -227,7 +229,7 @@ namespace CommandPromptDownload
                         }
                     }
                 }
-                catch
+                catch (UriFormatException)
                 {
                     Console.WriteLine("Bad URI.");
                 }
