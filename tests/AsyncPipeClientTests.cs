@@ -26,7 +26,7 @@ namespace Tests
             server.BeginOutputReadLine();
             try
             {
-                using var client = new Terminal("mono 001_AsyncPipeClient/bin/Debug/net48/AsyncPipeClient.exe");
+                using var client = new Terminal("mono AsyncPipeClient/bin/Debug/net48/AsyncPipeClient.exe");
                 var watch = Stopwatch.StartNew();
                 while (Volatile.Read(ref echoes) < 1000 && watch.Elapsed.TotalSeconds < 60)
                     Thread.Sleep(100);

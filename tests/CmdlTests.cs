@@ -18,7 +18,7 @@ namespace Tests
         }
 
         static Terminal Cmdl(string args) =>
-            new Terminal("MONO_IOMAP=all mono 002_CommandPromptDownload/bin/Debug/net48/cmdl.exe " + args);
+            new Terminal("MONO_IOMAP=all mono CommandPromptDownload/bin/Debug/net48/cmdl.exe " + args);
 
         [Fact]
         public void DownloadsTheFileIntoTheFolder()
